@@ -208,7 +208,10 @@ namespace Shared.ScreenshotStorage.LocalDisk.Tests
 			Assert.IsType<CaptureDirectory>(Expect(ScreenshotStorageEntityChange.Created, date).NewEntity);
 			File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
 			Assert.IsType<CaptureFile>(Expect(ScreenshotStorageEntityChange.Created, file).NewEntity);
-			Assert.Equal(3, ((CaptureFile)Expect(ScreenshotStorageEntityChange.Changed, file).NewEntity).Size);
+			// An earlier Changed event may come before the bytes are written; one must carry the full size.
+			while (((CaptureFile)Expect(ScreenshotStorageEntityChange.Changed, file).NewEntity).Size != 3)
+			{
+			}
 			File.Move(file, renamed);
 			Assert.Equal(file, Expect(ScreenshotStorageEntityChange.Renamed, renamed).OldEntity.Path);
 			File.Delete(renamed);
