@@ -48,11 +48,12 @@ foreach (var user in await storage.GetUserLevelDirectoriesAsync(none))
 	foreach (var device in await storage.GetDeviceLevelDirectoriesAsync(id, none))
 	{
 		Console.WriteLine($"  Device {device}");
-		foreach (var date in await storage.GetCaptureLevelDirectoriesAsync(id, Path.GetFileName(device), none))
+		var deviceId = Path.GetFileName(device);
+		foreach (var date in await storage.GetCaptureLevelDirectoriesAsync(id, deviceId, none))
 		{
 			Console.WriteLine($"    Date {date}");
 			var day = DateTime.ParseExact(Path.GetFileName(date), CaptureDirectory.DateFormat, CultureInfo.InvariantCulture);
-			foreach (var screenshot in await storage.GetScreenshotLevelFilesAsync(id, Path.GetFileName(device), day, none))
+			foreach (var screenshot in await storage.GetScreenshotLevelFilesAsync(id, deviceId, day, none))
 				Console.WriteLine($"      Screenshot {screenshot.Path} ({screenshot.Size} bytes)");
 		}
 	}
