@@ -23,10 +23,8 @@ namespace Shared.ScreenshotStorage.LocalDisk
 		/// </summary>
 		public static long GetSize(this CaptureFile captureFile)
 		{
-			return 0
-			       + GetFileSizeOrDefault(GetFileInfoOrDefault(captureFile.CaptureFilePath))
-			       + GetFileSizeOrDefault(GetFileInfoOrDefault(captureFile.ThumbnailFilePath))
-				   ;
+			return GetFileSizeOrDefault(GetFileInfoOrDefault(captureFile.CaptureFilePath))
+			       + GetFileSizeOrDefault(GetFileInfoOrDefault(captureFile.ThumbnailFilePath));
         }
 
 		/// <summary>
