@@ -150,9 +150,8 @@ namespace Shared.ScreenshotStorage.LocalDisk
 			// Blocking on Result does not wait, because GetScreenshotAsync always returns a
 			// completed task.
 			var screenshot = GetScreenshotAsync(filePath, CancellationToken.None).Result;
-			var size = screenshot?.Size ?? 0;
 			
-			return size;
+			return screenshot?.Size ?? 0;
 		}
 	}
 }
